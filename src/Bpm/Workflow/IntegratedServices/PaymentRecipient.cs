@@ -1,0 +1,9 @@
+namespace Bpm.Workflow.IntegratedServices
+{
+    public enum PaymentRecipient
+    {
+        RunnerTenant,
+        Host,
+        UserInputTenantId
+    }
+}

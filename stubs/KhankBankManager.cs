@@ -1,0 +1,11 @@
+// Stand-in for the Khan Bank service, which can't be reached here: no transaction is ever found.
+using Abp.Dependency;
+using System.Threading.Tasks;
+
+namespace Bpm.IntegratedServices.KhanBank
+{
+    public class KhankBankManager : ITransientDependency
+    {
+        public virtual Task<bool> CheckTransaction(string accountNumber, string description, double amount) => Task.FromResult(false);
+    }
+}
