@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Bpm.Workflow.Engine.Xpdl.Entity;
 using Bpm.Workflow.Engine.Delegate;
-using Bpm.Workflow.Engine.Xpdl;
 using Castle.Core.Logging;
 using Bpm.Workflow.IntegratedServices;
 using Abp.Domain.Uow;
