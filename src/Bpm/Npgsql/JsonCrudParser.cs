@@ -2,6 +2,7 @@ using Abp.UI;
 using Bpm.DynamicQL.Resources;
 using Bpmn.Engine.Business.Manager.Utils;
 using Castle.Core.Logging;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -26,7 +27,8 @@ namespace Bpm.Npgsql
             foreach (var line in lines)
             {
                 var separator = line.IndexOf('=');
-                var path = line.Substring(0, separator).Trim().Split('.');
+                var key = line.Substring(0, separator).Trim();
+                var path = key.Split('.');
                 var value = ParseValue(line.Substring(separator + 1).Trim(), conditions);
 
                 var target = document;
@@ -38,7 +40,7 @@ namespace Bpm.Npgsql
                 }
 
                 target[path[^1]] = value;
-                logger.Debug($"SetValues: {string.Join(".", path)} = {value.ToString(Newtonsoft.Json.Formatting.None)}");
+                logger.Debug($"SetValues: {key} = {value.ToString(Formatting.None)}");
             }
 
             return document;
