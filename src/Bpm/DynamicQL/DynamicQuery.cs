@@ -14,7 +14,6 @@ namespace Bpm.DynamicQL
     public class QueryRule
     {
         public string Field { get; set; }
-        public string Type { get; set; }
         public QueryCondition Condition { get; set; }
     }
 
