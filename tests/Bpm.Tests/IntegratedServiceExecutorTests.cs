@@ -68,6 +68,8 @@ namespace Bpm.Tests
 
             var unknown = Activity(5, "Cash", "INV5");
             Assert.Equal("Invalid payment type.", Assert.Throws<UserFriendlyException>(() => IntegratedServiceExecutor.Execute(unknown)).Message);
+            var undefinedNumber = Activity(6, "7", "INV6");
+            Assert.Equal("Invalid payment type.", Assert.Throws<UserFriendlyException>(() => IntegratedServiceExecutor.Execute(undefinedNumber)).Message);
 
             // A later run of the same activity sees the stored status and asks no provider.
             unpaid.SaveActivityVariable(unpaid.ActivityGuid, string.Empty, ProcessVariableKeys.PaymentStatus, "true");

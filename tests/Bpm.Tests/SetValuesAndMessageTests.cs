@@ -9,10 +9,13 @@ namespace Bpm.Tests
     public class SetValuesAndMessageTests
     {
         [Fact]
-        public void SetValuesSyntax_accepts_assignments_and_refuses_other_operators_and_empty_text()
+        public void SetValuesSyntax_accepts_assignments_and_refuses_other_operators_bare_words_and_empty_text()
         {
-            Assert.True(SetValuesSyntax.TryValidate("title = 'B'\r\nowner.name = @customer.name\nqty = 4\nstate = draft", out var reason));
+            Assert.True(SetValuesSyntax.TryValidate("title = 'B'\r\nowner.name = @customer.name\nqty = 4", out var reason));
             Assert.Equal(string.Empty, reason);
+
+            Assert.False(SetValuesSyntax.TryValidate("state = draft", out reason));
+            Assert.Equal("Line 1: value 'draft' is not allowed.", reason);
 
             Assert.False(SetValuesSyntax.TryValidate("a = 1\na += 1", out reason));
             Assert.Equal("Line 2: operator '+=' is not allowed (only '=').", reason);
@@ -31,6 +34,7 @@ namespace Bpm.Tests
             Assert.Equal(5L, Resolve("{ \"targetUser_id\": 5 }"));
             Assert.Equal(6L, Resolve("{ \"targetUserId\": \"6\" }"));
             Assert.Equal(7L, Resolve("{ \"targetUser_id\": \"@fina_journal.user_aid\" }"));
+            Assert.Equal(8L, Resolve("{ \"targetUser_id\": \"@fina_journal.user_aid + 1\" }"));
             Assert.Equal(8L, Resolve("{ \"targetUser_id\": \"@owner\", \"document\": { \"owner\": 8 } }"));
             Assert.Equal(9L, Resolve("{ \"targetUser_id\": 0, \"document\": { \"targetUserId\": 9 } }"));
             Assert.Null(Resolve("{ \"targetUser_id\": 0 }"));

@@ -141,8 +141,10 @@ internal static class MessageConsumeHelper
             }
         }
 
-        // Parts without '@' or quotes are kept verbatim. Empty parts leave extra spaces, which
-        // only the outer Trim removes.
+        // Parts that are all numbers are added up ("@user_id + 1"). Otherwise parts without '@' or
+        // quotes are kept verbatim, and empty parts leave extra spaces, which only the outer Trim removes.
+        if (parts.All(x => long.TryParse(x, out _)))
+            return parts.Sum(x => long.Parse(x)).ToString();
         return string.Join(" ", parts).Trim();
     }
 

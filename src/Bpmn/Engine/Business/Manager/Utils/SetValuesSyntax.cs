@@ -80,7 +80,7 @@ public static class SetValuesSyntax
         if (IsQuoted(raw))
         {
             var inside = Unquote(raw);
-            return IsAllowedValue(inside);
+            return !string.IsNullOrWhiteSpace(inside);
         }
 
         if (PlaceholderRx.IsMatch(raw)) return true;
@@ -98,7 +98,7 @@ public static class SetValuesSyntax
 
         if (FuncCallRx.IsMatch(raw)) return true;
 
-        return true;
+        return false;
     }
 
     private static bool IsQuoted(string s) => s.Length >= 2 && ((s[0] == '\'' && s[^1] == '\'') ||

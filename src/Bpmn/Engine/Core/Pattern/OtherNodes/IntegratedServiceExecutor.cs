@@ -42,9 +42,9 @@ namespace Bpmn.Engine.Core.Pattern.OtherNodes
                             case PaymentType.Qpay:
                                 ProcessQpay(delegateService);
                                 break;
-                            // Only Qpay is verified. Any other parsed type passes without a check.
+                            // Only Qpay is verified. Any other parsed type, including an undefined number, stops the process.
                             default:
-                                break;
+                                throw new UserFriendlyException("Invalid payment type.");
                         }
                     }
                     else
