@@ -16,7 +16,7 @@ namespace Bpm.Tests
         /// <summary>
         /// A bank that finds every transaction, registered by the tests alone.
         /// </summary>
-        private class PaidKhanBank : KhankBankManager
+        private class PaidKhanBank : KhanBankManager
         {
             public override Task<bool> CheckTransaction(string accountNumber, string description, double amount) => Task.FromResult(true);
         }
@@ -50,7 +50,7 @@ namespace Bpm.Tests
             Assert.Equal("Qpay", (string)byQpay.GetConditionKeyValuePairs()["is_payment_type"]);
             Assert.Equal("INV2", (string)byQpay.GetConditionKeyValuePairs()["qpayInvoiceId"]);
 
-            IocManager.IocContainer.Register(Component.For<KhankBankManager>().ImplementedBy<PaidKhanBank>().IsDefault().LifestyleTransient());
+            IocManager.IocContainer.Register(Component.For<KhanBankManager>().ImplementedBy<PaidKhanBank>().IsDefault().LifestyleTransient());
             var byBank = Activity(3, "Qpay", "INV3",
                 "{ \"QPayInvoiceResult\": { \"amount\": \"12500\", \"transactionDesciption\": \"INV3\", \"bankAccounts\": [ { \"account_number\": \"100\" } ] } }");
             IntegratedServiceExecutor.Execute(byBank);

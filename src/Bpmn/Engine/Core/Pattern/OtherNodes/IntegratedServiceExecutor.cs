@@ -85,7 +85,7 @@ namespace Bpmn.Engine.Core.Pattern.OtherNodes
             }
             else
             {
-                KhankBankManager  khankBankManager = resolver.Resolve<KhankBankManager>();
+                KhanBankManager khanBankManager = resolver.Resolve<KhanBankManager>();
                 // QPayInvoiceResult-аас нэхэмжлэлийн дүн мэдээлэл авна
                 IDictionary<string, JToken> conditionDict = delegateService.GetConditionKeyValuePairs();
                 bool newPaid = false;
@@ -118,7 +118,7 @@ namespace Bpmn.Engine.Core.Pattern.OtherNodes
                                         if (!string.IsNullOrEmpty(accountNumber))
                                         {
                                             // Transaction шалгах
-                                            newPaid = khankBankManager.CheckTransaction(accountNumber, transactionDesc, amount).Result;
+                                            newPaid = khanBankManager.CheckTransaction(accountNumber, transactionDesc, amount).Result;
                                             if (newPaid)
                                             {
                                                 break;

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace Bpm.IntegratedServices.KhanBank
 {
-    public class KhankBankManager : ITransientDependency
+    public class KhanBankManager : ITransientDependency
     {
         public virtual Task<bool> CheckTransaction(string accountNumber, string description, double amount) => Task.FromResult(false);
     }
