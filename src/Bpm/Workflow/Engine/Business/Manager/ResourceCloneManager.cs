@@ -64,7 +64,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
             if (token.Type == JTokenType.Integer)
                 return token.Value<long>();
 
-            return long.TryParse(token.ToString(), out var parsed) ? parsed : (long?)null;
+            return long.TryParse(token.ToString(), out var parsed) ? parsed : null;
         }
 
         public async Task<ResourceCloneResult> CloneAsync(ResourceCloneInput input)
@@ -112,7 +112,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
 
                     var cloneDocument = sourceEntity.Document == null
                         ? new JObject()
-                        : JObject.FromObject(((JToken)sourceEntity.Document).DeepClone());
+                        : JObject.FromObject(sourceEntity.Document.DeepClone());
 
                     if (!string.IsNullOrWhiteSpace(input.SetValues))
                     {
@@ -132,7 +132,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
                         EntityState = EntityStateEnum.Save,
                         GlobalResourceId = sourceEntity.GlobalResourceId,
                         IsGlobalClone = (sourceTenantId != targetTenantId) && sourceEntity.GlobalResourceId.HasValue,
-                        SourceTenantId = sourceTenantId.HasValue ? (long?)sourceTenantId.Value : null,
+                        SourceTenantId = sourceTenantId,
                         SourceEntityId = sourceEntity.Id,
                         IsReadOnlyClone = false
                     };
