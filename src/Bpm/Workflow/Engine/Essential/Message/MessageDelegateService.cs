@@ -23,7 +23,7 @@ using System.Threading.Tasks;
 
 namespace Bpm.Workflow.Engine.Essential.Message
 {
-    public class MessageDelegateServiceWorkingOnIt
+    public class MessageDelegateService
     {
         public static async Task EndEventMessageCatch_SubscribeAsync
             (ProcessInstance processInstance, WfAppRunner appRunner, IIocResolver iocResolver)
